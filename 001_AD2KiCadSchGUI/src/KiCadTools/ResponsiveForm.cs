@@ -31,11 +31,13 @@ namespace KiCadTools
             base.OnLoad(e);
         }
 
+#if !MONO
         protected override void OnDpiChanged(DpiChangedEventArgs e)
         {
             base.OnDpiChanged(e);
             FitToWorkingArea();
         }
+#endif
 
         private void FitToWorkingArea()
         {

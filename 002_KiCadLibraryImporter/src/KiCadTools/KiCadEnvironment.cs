@@ -33,7 +33,11 @@ namespace KiCadTools
             // Only a drive root ("C:\") or a UNC share ("\\server\share\") passes. Without this
             // check, GetFullPath would quietly resolve a relative path against the current
             // directory.
+#if MONO
+            if (!normalized.StartsWith("/", StringComparison.Ordinal))
+#else
             if (!Regex.IsMatch(normalized, @"^(?:[A-Za-z]:[\\/]|[\\/]{2}[^\\/]+[\\/]+[^\\/]+[\\/])"))
+#endif
             {
                 throw new ArgumentException("Choose an absolute path to kicad-cli.exe.");
             }

@@ -32,11 +32,13 @@ namespace KiCadTools
             base.OnLoad(e);
         }
 
+#if !MONO
         protected override void OnDpiChanged(DpiChangedEventArgs e)
         {
             base.OnDpiChanged(e);
             FitToWorkingArea();
         }
+#endif
 
         private void FitToWorkingArea()
         {
@@ -64,7 +66,11 @@ namespace KiCadTools
         internal static int Scale(Control control, int logicalPixels)
         {
             // At 120 DPI, 100 logical pixels become 125 device pixels.
+#if MONO
+            return logicalPixels;
+#else
             return (int)Math.Round(logicalPixels * control.DeviceDpi / 96f);
+#endif
         }
 
         /// <summary>

@@ -44,6 +44,7 @@ namespace KiCadTools
             base.OnLoad(e);
         }
 
+#if !MONO
         protected override void OnDpiChanged(DpiChangedEventArgs e)
         {
             // The base call applies the new DPI's suggested bounds first; the result is then
@@ -51,6 +52,7 @@ namespace KiCadTools
             base.OnDpiChanged(e);
             FitToWorkingArea();
         }
+#endif
 
         private void FitToWorkingArea()
         {

@@ -35,7 +35,11 @@ namespace KiCadTools
         public static string ValidateCliPath(string path)
         {
             string normalized = Normalize(path);
+#if MONO
+            if (!normalized.StartsWith("/", StringComparison.Ordinal))
+#else
             if (!Regex.IsMatch(normalized, @"^(?:[A-Za-z]:[\\/]|[\\/]{2}[^\\/]+[\\/]+[^\\/]+[\\/])"))
+#endif
             {
                 throw new ArgumentException("Choose an absolute path to kicad-cli.exe.");
             }

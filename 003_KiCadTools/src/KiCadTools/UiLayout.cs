@@ -10,7 +10,11 @@ namespace KiCadTools
         {
             // 96 DPI is the 100% baseline, so 200 logical pixels at 144 DPI become 300 device
             // pixels.
+#if MONO
+            return logicalPixels;
+#else
             return (int)Math.Round(logicalPixels * control.DeviceDpi / 96f);
+#endif
         }
 
         internal static Control Wrap(Form form, Control content, Size logicalMinimum)
