@@ -118,6 +118,8 @@ namespace AD2KiCadSchGUI
             _sourceTextBox.TextChanged += delegate { UpdateReadyState(); };
             _outputTextBox.TextChanged += delegate { UpdateReadyState(); };
             _cliTextBox.TextChanged += delegate { UpdateReadyState(); };
+            // A typed source gives the default output once the box is left, as browse and drop do.
+            _sourceTextBox.Leave += delegate { if (_outputTextBox.Text.Trim().Length == 0) SetSourcePath(_sourceTextBox.Text.Trim()); };
             _resultList.Resize += delegate { ResizeResultColumns(); };
             DragEnter += OnDragEnter;
             DragDrop += OnDragDrop;
