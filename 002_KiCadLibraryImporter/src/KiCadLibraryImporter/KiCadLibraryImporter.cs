@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Web.Script.Serialization;
 using KiCadTools;
 
 namespace KiCadLibraryImporter
@@ -100,6 +104,172 @@ namespace KiCadLibraryImporter
     {
         public ImportRunException(string message, BackendResult result) : base(message) { Result = result; }
         public BackendResult Result { get; private set; }
+    }
+
+    internal enum ImportRunMode { DryRun, Apply }
+
+    internal sealed class ImportJob
+    {
+        public ImportRequest Request;
+        public ImportRunMode Mode;
+    }
+
+    /// <summary>
+    /// Runs the program backend for one request. The progress callback is invoked from a
+    /// background thread with one ImportProgress per backend line.
+    /// </summary>
+    internal sealed class ImportRunner
+    {
+        private readonly Action<ImportProgress> _progress;
+
+        public ImportRunner(Action<ImportProgress> progress) { _progress = progress; }
+
+        /// <summary>
+        /// Returns the backend's result on success. Any failure throws ImportRunException carrying
+        /// the result the backend wrote (null when it wrote none), so a failure after writing can
+        /// be told apart by its Applied flag.
+        /// </summary>
+        public BackendResult Execute(ImportRequest request, ImportRunMode mode)
+        {
+            ImportInspector.ValidateRequest(request);
+            // The backend writes its result here; the file is removed once it has been read.
+            string resultPath = Path.Combine(Path.GetTempPath(), "KiCadLibraryImporter-" + Guid.NewGuid().ToString("N") + ".json");
+            // PowerShell passes everything after -File to the script, so the script parameters
+            // follow the script path. The switch and the fingerprint are passed only when set.
+            var arguments = new List<string> {
+                "-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass",
+                "-File", ImportPaths.BackendPath,
+                "-SourceRoot", Path.GetFullPath(request.SourceRoot),
+                "-ProjectRoot", Path.GetFullPath(request.ProjectRoot),
+                "-LibraryName", request.LibraryName,
+                "-KiCadCliPath", request.KiCadCliPath,
+                "-Mode", mode.ToString(),
+                "-ResultPath", resultPath
+            };
+            if (request.ReuseExistingFootprints) { arguments.Add("-ReuseExistingFootprints"); }
+            if (!string.IsNullOrWhiteSpace(request.ExpectedFingerprint)) { arguments.Add("-ExpectedFingerprint"); arguments.Add(request.ExpectedFingerprint); }
+            try
+            {
+                string errors;
+                int exitCode = RunBackend(arguments, out errors);
+                BackendResult result = null;
+                if (File.Exists(resultPath)) { result = new JavaScriptSerializer().Deserialize<BackendResult>(File.ReadAllText(resultPath, Encoding.UTF8)); }
+                if (exitCode == 0 && result != null && result.Success) { return result; }
+                string message = result != null && !string.IsNullOrWhiteSpace(result.ErrorMessage) ? result.ErrorMessage : errors.Trim();
+                if (string.IsNullOrWhiteSpace(message)) { message = "导入脚本未返回错误文本。"; }
+                string code = result != null && !string.IsNullOrWhiteSpace(result.ErrorCode) ? "（" + result.ErrorCode + "）" : string.Empty;
+                throw new ImportRunException("导入失败" + code + "，PowerShell 退出码 " + exitCode + "。\r\n\r\n" + message, result);
+            }
+            finally
+            {
+                if (File.Exists(resultPath)) { File.Delete(resultPath); }
+            }
+        }
+
+        private int RunBackend(IEnumerable<string> arguments, out string errors)
+        {
+            var startInfo = new ProcessStartInfo {
+                FileName = Path.GetFullPath(ImportPaths.PowerShellPath),
+                Arguments = JoinArguments(arguments),
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                // The backend writes UTF-8 without a BOM on both streams.
+                StandardOutputEncoding = new UTF8Encoding(false),
+                StandardErrorEncoding = new UTF8Encoding(false)
+            };
+            // The child would otherwise inherit this process's module search path.
+            startInfo.EnvironmentVariables.Remove("PSModulePath");
+            var stderr = new StringBuilder();
+            var stdoutClosed = new ManualResetEvent(false);
+            var stderrClosed = new ManualResetEvent(false);
+            using (var process = new Process { StartInfo = startInfo })
+            {
+                // Only stdout carries progress lines, so the callback is never entered from two
+                // threads at once. Stderr is kept for the failure message.
+                process.OutputDataReceived += delegate(object sender, DataReceivedEventArgs eventArgs)
+                {
+                    if (eventArgs.Data == null) { stdoutClosed.Set(); return; }
+                    HandleLine(eventArgs.Data);
+                };
+                process.ErrorDataReceived += delegate(object sender, DataReceivedEventArgs eventArgs)
+                {
+                    if (eventArgs.Data == null) { stderrClosed.Set(); return; }
+                    lock (stderr) { stderr.AppendLine(eventArgs.Data); }
+                };
+                if (!process.Start()) { throw new InvalidOperationException("无法启动 Windows PowerShell。"); }
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+                process.WaitForExit();
+                // Exit can be seen before the last lines arrive; waiting for each stream's end
+                // keeps the log and the message complete. A handle is closed only if its end was
+                // signalled, since Set on a closed handle from a late handler would throw.
+                if (stdoutClosed.WaitOne(5000)) { stdoutClosed.Close(); }
+                if (stderrClosed.WaitOne(5000)) { stderrClosed.Close(); }
+                lock (stderr) { errors = stderr.ToString(); }
+                return process.ExitCode;
+            }
+        }
+
+        /// <summary>
+        /// A line is "channel&lt;TAB&gt;message"; a plain line is info, or warning when it starts
+        /// with "WARNING:". Blank lines are dropped.
+        /// </summary>
+        private void HandleLine(string line)
+        {
+            if (string.IsNullOrWhiteSpace(line) || _progress == null) { return; }
+            int tab = line.IndexOf('\t');
+            if (tab > 0) { _progress(new ImportProgress(line.Substring(0, tab), line.Substring(tab + 1))); }
+            else if (line.StartsWith("WARNING:", StringComparison.OrdinalIgnoreCase)) { _progress(new ImportProgress("warning", line.Substring(8).Trim())); }
+            else { _progress(new ImportProgress("info", line)); }
+        }
+
+        private static string JoinArguments(IEnumerable<string> arguments)
+        {
+            return string.Join(" ", arguments.Select(QuoteArgument).ToArray());
+        }
+
+        /// <summary>
+        /// Builds one Windows command-line argument. Backslashes are doubled only when they precede
+        /// a quote or the closing quote. Example: C:\a b\ becomes "C:\a b\\", and a"b becomes
+        /// "a\"b".
+        /// </summary>
+        private static string QuoteArgument(string value)
+        {
+            if (value == null) value = string.Empty;
+            // An argument without whitespace or quotes is passed bare. An empty one becomes "" so
+            // it is not dropped.
+            if (value.Length > 0 && !Regex.IsMatch(value, "[\\s\"]")) return value;
+
+            StringBuilder result = new StringBuilder();
+            result.Append('"');
+            int backslashes = 0;
+            foreach (char character in value)
+            {
+                if (character == '\\')
+                {
+                    backslashes++;
+                }
+                else if (character == '"')
+                {
+                    // 2n+1 backslashes: n literal backslashes plus one escaping the quote.
+                    result.Append('\\', backslashes * 2 + 1);
+                    result.Append('"');
+                    backslashes = 0;
+                }
+                else
+                {
+                    result.Append('\\', backslashes);
+                    result.Append(character);
+                    backslashes = 0;
+                }
+            }
+            // Trailing backslashes are doubled so the closing quote is not escaped.
+            result.Append('\\', backslashes * 2);
+            result.Append('"');
+            return result.ToString();
+        }
     }
 
     internal static class ImportPaths
