@@ -512,7 +512,7 @@ namespace AD2KiCadPCBGUI
             // While a batch runs, row updates must not overwrite the running state. The null
             // check covers calls made before the worker exists.
             bool busy = _worker != null && _worker.IsBusy;
-            QueueEntry selected = _queueList.SelectedItems.Count > 0 ? (QueueEntry)_queueList.SelectedItems[0].Tag : null;
+            QueueEntry selected = SelectedEntry;
             _openFolderButton.Enabled = selected != null && selected.Result != null;
             if (busy)
             {
@@ -582,9 +582,14 @@ namespace AD2KiCadPCBGUI
             _logTextBox.ScrollToCaret();
         }
 
+        private QueueEntry SelectedEntry
+        {
+            get { return _queueList.SelectedItems.Count > 0 ? (QueueEntry)_queueList.SelectedItems[0].Tag : null; }
+        }
+
         private void OpenOutputFolder()
         {
-            QueueEntry entry = _queueList.SelectedItems.Count > 0 ? (QueueEntry)_queueList.SelectedItems[0].Tag : null;
+            QueueEntry entry = SelectedEntry;
             if (entry == null || entry.Result == null || !Directory.Exists(entry.Result.OutputPath))
             {
                 ShowError("输出目录不存在。");
