@@ -99,11 +99,10 @@ try {
     Write-Line '== Full-library SVG render =='
     # One output line per symbol would flood the GUI log; only the count is printed.
     $null = Invoke-KiCadCli $cliPath @('sym', 'export', 'svg', '-o', $svgDirectory, $stagedLibrary)
-    $missingSvg = @(foreach ($symbol in $library.Symbols) {
-        $svgPath = Join-Path $svgDirectory ([regex]::Replace($symbol.Name, '[/\\\x00-\x1f]', '_') + '.svg')
-        if (-not (Test-Path -LiteralPath $svgPath -PathType Leaf) -or (Get-Item -LiteralPath $svgPath).Length -eq 0) { $symbol.Name }
-    })
-    if ($missingSvg.Count -gt 0) { throw ("KiCad rendered no SVG for: " + ($missingSvg -join ', ')) }
+    # KiCad names the SVG files differently between versions (unit suffixes, replaced characters),
+    # so only the count of non-empty files is checked.
+    $svgCount = @(Get-ChildItem -LiteralPath $svgDirectory -Filter '*.svg' -File -ErrorAction SilentlyContinue | Where-Object { $_.Length -gt 0 }).Count
+    if ($svgCount -lt $library.Symbols.Count) { throw ("KiCad rendered $svgCount non-empty SVG files for $($library.Symbols.Count) symbols.") }
     Write-Line ("Rendered SVGs: " + $library.Symbols.Count)
 
     Write-Line '== Individual-symbol library export =='

@@ -118,8 +118,8 @@ namespace AD2KiCadSchGUI
             _sourceTextBox.TextChanged += delegate { UpdateReadyState(); };
             _outputTextBox.TextChanged += delegate { UpdateReadyState(); };
             _cliTextBox.TextChanged += delegate { UpdateReadyState(); };
-            // A typed source gives the default output once the box is left, as browse and drop do.
-            _sourceTextBox.Leave += delegate { if (_outputTextBox.Text.Trim().Length == 0) SetSourcePath(_sourceTextBox.Text.Trim()); };
+            // An edited source gives the default output once the box is left, as browse and drop do.
+            _sourceTextBox.Leave += delegate { if (_sourceTextBox.Modified) { SetSourcePath(_sourceTextBox.Text.Trim()); _sourceTextBox.Modified = false; } };
             _resultList.Resize += delegate { ResizeResultColumns(); };
             DragEnter += OnDragEnter;
             DragDrop += OnDragDrop;
