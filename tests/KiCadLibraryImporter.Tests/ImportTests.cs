@@ -89,6 +89,7 @@ namespace KiCadLibraryImporter.Tests
         [Fact]
         public void ApplyAddsAssetsRewritesReferencesAndKeepsTheOriginalInTheBackup()
         {
+            Write(_package, "Vendor.kicad_sym", Header + Symbol("AMP1", "Vendor:QFN16") + Symbol("RES3", "Resistor_SMD:R_0805_2012Metric") + Symbol("REG2", "SOT23") + ")\n");
             string original = File.ReadAllText(Path.Combine(_project, "Lib.kicad_sym"));
             string fingerprint = Run(Request(), ImportRunMode.DryRun).InputFingerprint;
             BackendResult result = Run(Request(true, fingerprint), ImportRunMode.Apply);
@@ -99,6 +100,7 @@ namespace KiCadLibraryImporter.Tests
             string symbols = File.ReadAllText(Path.Combine(_project, "Lib.kicad_sym"));
             Assert.Contains("(symbol \"OLD\"", symbols);
             Assert.Contains("\"AMP1\" (in_bom yes) (on_board yes)\n    (property \"Reference\" \"U\" (id 0) (at 0 0 0))\n    (property \"Footprint\" \"Lib:QFN16\"", symbols);
+            Assert.Contains("(property \"Footprint\" \"Resistor_SMD:R_0805_2012Metric\" (id 2)", symbols);
             Assert.Contains("(property \"Footprint\" \"Lib:SOT23\" (id 2) (at 0 0 0) (effects hide))\n  )\n)", symbols);
             Assert.Contains("(model \"${KIPRJMOD}/Lib.3dmodels/QFN16.step\" (offset", File.ReadAllText(Path.Combine(_project, "Lib.pretty", "QFN16.kicad_mod")));
             Assert.Equal("(footprint \"SOT23\" (layer \"F.Cu\"))\n", File.ReadAllText(Path.Combine(_project, "Lib.pretty", "SOT23.kicad_mod")));

@@ -139,10 +139,16 @@ try {
     $candidateSymbol = Join-Path $work "$LibraryName.kicad_sym"
     $candidatePretty = Join-Path $work "$LibraryName.pretty"
     $null = New-Item -ItemType Directory -Path $candidatePretty
-    # Imported symbols point at Lib:<footprint name>, whatever library their value named before.
-    $libraryReference = $LibraryName.Replace('$', '$$') + ':'
+    # Footprint values that name one of the package's footprints point at Lib:<footprint name>,
+    # whatever library they named before; other values are kept as they are.
+    $footprintSet = New-Object 'System.Collections.Generic.HashSet[string]' ([string[]]$footprintNames, [System.StringComparer]::OrdinalIgnoreCase)
+    $footprintEvaluator = [System.Text.RegularExpressions.MatchEvaluator] {
+        param($match)
+        if ($footprintSet.Contains($match.Groups[2].Value)) { return $match.Groups[1].Value + $LibraryName + ':' + $match.Groups[2].Value }
+        return $match.Value
+    }
     $blocks = @($target.Symbols | ForEach-Object { $_.Text }) + @($source.Symbols | ForEach-Object {
-        $_.Text -replace '(\(property\s+"Footprint"\s+")(?:[^":\\]*:)?(?=[^"])', ('${1}' + $libraryReference)
+        [regex]::Replace($_.Text, '(\(property\s+"Footprint"\s+")(?:[^":\\]*:)?([^"]+)', $footprintEvaluator)
     })
     [System.IO.File]::WriteAllText($candidateSymbol, $target.Header + ($blocks -join "`n  ") + $target.Footer, $utf8)
     foreach ($file in @(Get-TopFiles $targetPretty '*.kicad_mod')) { Copy-Item -LiteralPath $file -Destination $candidatePretty }
