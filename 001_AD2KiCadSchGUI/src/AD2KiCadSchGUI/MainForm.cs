@@ -5,6 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using KiCadTools;
+using static KiCadTools.UiLayout;
 
 namespace AD2KiCadSchGUI
 {
@@ -242,25 +243,6 @@ namespace AD2KiCadSchGUI
             return layout;
         }
 
-        private static TableLayoutPanel CreateSection(string title, Control content)
-        {
-            TableLayoutPanel section = new TableLayoutPanel();
-            section.Dock = DockStyle.Fill;
-            section.ColumnCount = 1;
-            section.RowCount = 2;
-            section.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-            section.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
-            section.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
-            Label label = new Label();
-            label.Text = title;
-            label.Dock = DockStyle.Fill;
-            label.TextAlign = ContentAlignment.MiddleLeft;
-            label.Font = new Font("Segoe UI Semibold", 9F, FontStyle.Regular, GraphicsUnit.Point);
-            section.Controls.Add(label, 0, 0);
-            section.Controls.Add(content, 0, 1);
-            return section;
-        }
-
         private static TextBox CreatePathTextBox()
         {
             return new TextBox
@@ -273,20 +255,6 @@ namespace AD2KiCadSchGUI
         private static Label CreateFieldLabel(string text)
         {
             return new Label { Text = text, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft };
-        }
-
-        private static Button CreateButton(string text, int width)
-        {
-            return new Button
-            {
-                Text = text,
-                AutoSize = true,
-                AutoSizeMode = AutoSizeMode.GrowAndShrink,
-                MinimumSize = new Size(width, 30),
-                Padding = new Padding(8, 4, 8, 4),
-                Margin = new Padding(0, 0, 8, 0),
-                UseVisualStyleBackColor = true
-            };
         }
 
         private void BrowseSource()
@@ -727,19 +695,7 @@ namespace AD2KiCadSchGUI
 
         private void AppendLog(string text)
         {
-            if (string.IsNullOrWhiteSpace(text)) {
-                return;
-            }
-            // Every line, whether split on CRLF, CR or LF, gets its own timestamp. Only the text
-            // as a whole is trimmed, so inner blank lines are still logged.
-            string normalized = text.Trim().Replace("\r\n", "\n").Replace("\r", "\n");
-            foreach (string line in normalized.Split(new char[] { '\n' }))
-            {
-                _logTextBox.AppendText(DateTime.Now.ToString("HH:mm:ss") + "  " + line + Environment.NewLine);
-            }
-            // Moves the caret to the end so the newest line stays in view.
-            _logTextBox.SelectionStart = _logTextBox.TextLength;
-            _logTextBox.ScrollToCaret();
+            UiLayout.AppendLog(_logTextBox, text);
         }
 
         private void OpenOutputFolder()

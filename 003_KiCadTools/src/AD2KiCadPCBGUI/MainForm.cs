@@ -6,6 +6,7 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using KiCadTools;
+using static KiCadTools.UiLayout;
 
 namespace AD2KiCadPCBGUI
 {
@@ -210,39 +211,6 @@ namespace AD2KiCadPCBGUI
             layout.Controls.Add(CreateSection("转换队列", _queueList), 0, 4);
             layout.Controls.Add(CreateSection("运行日志", _logTextBox), 0, 5);
             return layout;
-        }
-
-        private static TableLayoutPanel CreateSection(string title, Control content)
-        {
-            TableLayoutPanel section = new TableLayoutPanel();
-            section.Dock = DockStyle.Fill;
-            section.ColumnCount = 1;
-            section.RowCount = 2;
-            section.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-            section.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
-            section.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
-            Label label = new Label();
-            label.Text = title;
-            label.Dock = DockStyle.Fill;
-            label.TextAlign = ContentAlignment.MiddleLeft;
-            label.Font = new Font("Segoe UI Semibold", 9F, FontStyle.Regular, GraphicsUnit.Point);
-            section.Controls.Add(label, 0, 0);
-            section.Controls.Add(content, 0, 1);
-            return section;
-        }
-
-        private static Button CreateButton(string text, int width)
-        {
-            return new Button
-            {
-                Text = text,
-                AutoSize = true,
-                AutoSizeMode = AutoSizeMode.GrowAndShrink,
-                MinimumSize = new Size(width, 30),
-                Padding = new Padding(8, 4, 8, 4),
-                Margin = new Padding(0, 0, 8, 0),
-                UseVisualStyleBackColor = true
-            };
         }
 
         private void BrowseSources()
@@ -569,17 +537,7 @@ namespace AD2KiCadPCBGUI
 
         private void AppendLog(string text)
         {
-            if (string.IsNullOrWhiteSpace(text))
-            {
-                return;
-            }
-            string normalized = text.Trim().Replace("\r\n", "\n").Replace("\r", "\n");
-            foreach (string line in normalized.Split(new char[] { '\n' }))
-            {
-                _logTextBox.AppendText(DateTime.Now.ToString("HH:mm:ss") + "  " + line + Environment.NewLine);
-            }
-            _logTextBox.SelectionStart = _logTextBox.TextLength;
-            _logTextBox.ScrollToCaret();
+            UiLayout.AppendLog(_logTextBox, text);
         }
 
         private QueueEntry SelectedEntry

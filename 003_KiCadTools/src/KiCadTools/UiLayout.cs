@@ -39,6 +39,56 @@ namespace KiCadTools
             return scrollHost;
         }
 
+        internal static TableLayoutPanel CreateSection(string title, Control content)
+        {
+            TableLayoutPanel section = new TableLayoutPanel();
+            section.Dock = DockStyle.Fill;
+            section.ColumnCount = 1;
+            section.RowCount = 2;
+            section.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
+            section.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
+            section.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
+            Label label = new Label();
+            label.Text = title;
+            label.Dock = DockStyle.Fill;
+            label.TextAlign = ContentAlignment.MiddleLeft;
+            label.Font = new Font("Segoe UI Semibold", 9F, FontStyle.Regular, GraphicsUnit.Point);
+            section.Controls.Add(label, 0, 0);
+            section.Controls.Add(content, 0, 1);
+            return section;
+        }
+
+        internal static Button CreateButton(string text, int width)
+        {
+            return new Button
+            {
+                Text = text,
+                AutoSize = true,
+                AutoSizeMode = AutoSizeMode.GrowAndShrink,
+                MinimumSize = new Size(width, 30),
+                Padding = new Padding(8, 4, 8, 4),
+                Margin = new Padding(0, 0, 8, 0),
+                UseVisualStyleBackColor = true
+            };
+        }
+
+        internal static void AppendLog(RichTextBox logTextBox, string text)
+        {
+            if (string.IsNullOrWhiteSpace(text)) {
+                return;
+            }
+            // Every line, whether split on CRLF, CR or LF, gets its own timestamp. Only the text
+            // as a whole is trimmed, so inner blank lines are still logged.
+            string normalized = text.Trim().Replace("\r\n", "\n").Replace("\r", "\n");
+            foreach (string line in normalized.Split(new char[] { '\n' }))
+            {
+                logTextBox.AppendText(DateTime.Now.ToString("HH:mm:ss") + "  " + line + Environment.NewLine);
+            }
+            // Moves the caret to the end so the newest line stays in view.
+            logTextBox.SelectionStart = logTextBox.TextLength;
+            logTextBox.ScrollToCaret();
+        }
+
         private sealed class ScrollHost : Panel
         {
             private readonly Size _logicalMinimum;
