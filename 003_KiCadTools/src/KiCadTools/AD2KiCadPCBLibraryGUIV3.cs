@@ -11,6 +11,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using static KiCadTools.CommandLine;
 
 namespace KiCadTools
 {
@@ -710,59 +711,6 @@ namespace AD2KiCadPCBGUI
             // 警告语是用户可显示内容；以英文前缀独立识别关键警告，避免界面语言变化后丢失警告指示。
             return line.StartsWith("WARNING:", StringComparison.OrdinalIgnoreCase) ||
                 line.IndexOf("警告", StringComparison.Ordinal) >= 0;
-        }
-
-        private static string JoinArguments(IEnumerable<string> arguments)
-        {
-            return string.Join(" ", arguments.Select(QuoteArgument).ToArray());
-        }
-
-        /// <summary>
-        /// This follows Windows command-line parsing, where backslashes are special only before a
-        /// quote. A run of n backslashes before a quote becomes 2n+1 plus the quote; a run at the
-        /// end becomes 2n before the closing quote. For example, C:\My Dir\ becomes "C:\My Dir\\"
-        /// and a"b becomes "a\"b".
-        /// </summary>
-        private static string QuoteArgument(string value)
-        {
-            if (value == null)
-            {
-                value = string.Empty;
-            }
-
-            // Empty values must still be quoted, as "", or the argument would vanish.
-            if (value.Length > 0 && !Regex.IsMatch(value, "[\\s\"]"))
-            {
-                return value;
-            }
-
-            StringBuilder builder = new StringBuilder();
-            builder.Append('"');
-            int slashCount = 0;
-
-            foreach (char ch in value)
-            {
-                if (ch == '\\')
-                {
-                    slashCount++;
-                }
-                else if (ch == '"')
-                {
-                    builder.Append('\\', slashCount * 2 + 1);
-                    builder.Append('"');
-                    slashCount = 0;
-                }
-                else
-                {
-                    builder.Append('\\', slashCount);
-                    builder.Append(ch);
-                    slashCount = 0;
-                }
-            }
-
-            builder.Append('\\', slashCount * 2);
-            builder.Append('"');
-            return builder.ToString();
         }
 
         private static void KillProcessTree(int processId)
