@@ -103,7 +103,7 @@ try {
     # so only the count of non-empty files is checked.
     $svgCount = @(Get-ChildItem -LiteralPath $svgDirectory -Filter '*.svg' -File -ErrorAction SilentlyContinue | Where-Object { $_.Length -gt 0 }).Count
     if ($svgCount -lt $library.Symbols.Count) { throw ("KiCad rendered $svgCount non-empty SVG files for $($library.Symbols.Count) symbols.") }
-    Write-Line ("Rendered SVGs: " + $library.Symbols.Count)
+    Write-Line ("Rendered SVGs: " + $svgCount)
 
     Write-Line '== Individual-symbol library export =='
     [void][System.IO.Directory]::CreateDirectory($stagedSymbolsDirectory)
