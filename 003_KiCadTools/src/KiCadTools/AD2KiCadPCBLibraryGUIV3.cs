@@ -467,10 +467,9 @@ namespace AD2KiCadPCBGUI
                 // process.WaitForExit() 和异步读取事件的触发不一定按 stdout、stderr 的 EOF
                 // 严格顺序发生。即使主流程已检测到进程退出，也要有界等待两个读取器都到达 EOF，
                 // 避免最后一行输出或警告只完成捕获但尚未追加到结果缓冲区。
-                outputClosed.WaitOne(5000);
-                errorClosed.WaitOne(5000);
-                outputClosed.Close();
-                errorClosed.Close();
+                // 只关闭已到达 EOF 的事件：超时后迟到的 EOF 回调仍会调用 Set，对已关闭的句柄会抛出异常。
+                if (outputClosed.WaitOne(5000)) { outputClosed.Close(); }
+                if (errorClosed.WaitOne(5000)) { errorClosed.Close(); }
 
                 // Cancellation is raised only after the process has exited and both readers are
                 // drained, so the caller can inspect the output folder safely.
