@@ -44,8 +44,10 @@ namespace AD2KiCadSchGUI.Tests
             KiCadEnvironment.SaveCliPath(_cli, _settings);
             Assert.Equal(_cli, KiCadEnvironment.ResolveCliPath(_settings));
 
-            Environment.SetEnvironmentVariable("KICAD_CLI", "\"/elsewhere/kicad-cli.exe\"");
-            Assert.Equal("/elsewhere/kicad-cli.exe", KiCadEnvironment.ResolveCliPath(_settings));
+            string elsewhere = Path.Combine(Directory.CreateDirectory(Path.Combine(_folder, "elsewhere")).FullName, "kicad-cli.exe");
+            File.WriteAllText(elsewhere, string.Empty);
+            Environment.SetEnvironmentVariable("KICAD_CLI", "\"" + elsewhere + "\"");
+            Assert.Equal(elsewhere, KiCadEnvironment.ResolveCliPath(_settings));
         }
 
         [Fact]

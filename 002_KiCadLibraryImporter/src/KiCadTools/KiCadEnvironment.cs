@@ -61,12 +61,12 @@ namespace KiCadTools
 
         /// <summary>
         /// Search order is KICAD_CLI, then the saved settings file, then each PATH entry, then the
-        /// install roots. The first hit wins, so a set KICAD_CLI overrides everything after it.
+        /// install roots. The first valid hit wins, so a valid KICAD_CLI overrides the rest.
         /// </summary>
         public static string ResolveCliPath(string settingsPath)
         {
             string environmentPath = Normalize(Environment.GetEnvironmentVariable("KICAD_CLI"));
-            if (environmentPath.Length > 0) { return environmentPath; }
+            if (IsValidCli(environmentPath)) { return Path.GetFullPath(environmentPath); }
 
             try
             {

@@ -66,11 +66,11 @@ namespace KiCadTools
         /// </summary>
         public static string ResolveCliPath(string settingsPath)
         {
-            // KICAD_CLI wins over every other source and is returned after Normalize alone.
+            // A valid KICAD_CLI wins over every other source; a stale or relative one is skipped.
             string candidate = Normalize(Environment.GetEnvironmentVariable("KICAD_CLI"));
-            if (candidate.Length > 0)
+            if (IsValidCli(candidate))
             {
-                return candidate;
+                return Path.GetFullPath(candidate);
             }
 
             // An unreadable settings file counts as absent, and the search goes on.
