@@ -48,6 +48,9 @@ namespace AD2KiCadSchGUI.Tests
             File.WriteAllText(elsewhere, string.Empty);
             Environment.SetEnvironmentVariable("KICAD_CLI", "\"" + elsewhere + "\"");
             Assert.Equal(elsewhere, KiCadEnvironment.ResolveCliPath(_settings));
+
+            Environment.SetEnvironmentVariable("KICAD_CLI", Path.Combine(_folder, "missing", "kicad-cli.exe"));
+            Assert.Equal(_cli, KiCadEnvironment.ResolveCliPath(_settings));
         }
 
         [Fact]
