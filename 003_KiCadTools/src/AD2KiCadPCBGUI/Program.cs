@@ -1,4 +1,3 @@
-using KiCadTools;
 using System;
 using System.Windows.Forms;
 
