@@ -50,11 +50,11 @@ namespace AD2KiCadSchGUI
         {
             SuspendLayout();
             Text = "Altium SchLib 转 KiCad";
-            Icon = System.Drawing.SystemIcons.Application;
+            Icon = SystemIcons.Application;
             StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(900, 680);
-            MinimumSize = new System.Drawing.Size(320, 240);
-            BackColor = System.Drawing.Color.White;
+            MinimumSize = new Size(320, 240);
+            BackColor = Color.White;
             ForeColor = TextColor;
             Font = new Font("Segoe UI", 9F, FontStyle.Regular, GraphicsUnit.Point);
             KeyPreview = true;
@@ -70,7 +70,7 @@ namespace AD2KiCadSchGUI
             _cliBrowseButton = CreateButton("浏览...", 88);
             _convertButton = CreateButton("开始转换", 112);
             _convertButton.BackColor = AccentColor;
-            _convertButton.ForeColor = System.Drawing.Color.White;
+            _convertButton.ForeColor = Color.White;
             _convertButton.FlatStyle = FlatStyle.Flat;
             _convertButton.FlatAppearance.BorderSize = 0;
             _cancelButton = CreateButton("取消", 88);
@@ -102,7 +102,7 @@ namespace AD2KiCadSchGUI
             _logTextBox.ReadOnly = true;
             _logTextBox.DetectUrls = false;
             _logTextBox.BorderStyle = BorderStyle.FixedSingle;
-            _logTextBox.BackColor = System.Drawing.Color.White;
+            _logTextBox.BackColor = Color.White;
             _logTextBox.ForeColor = TextColor;
             _logTextBox.Font = new Font("Consolas", 9F, FontStyle.Regular, GraphicsUnit.Point);
             _logTextBox.WordWrap = false;

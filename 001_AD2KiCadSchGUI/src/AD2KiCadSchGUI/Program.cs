@@ -10,14 +10,14 @@ namespace AD2KiCadSchGUI
         {
             // The converter needs a 64-bit process. In a 32-bit process this shows a warning
             // pointing to the x64 executable and exits before any window is created.
-            if (!System.Environment.Is64BitProcess)
+            if (!Environment.Is64BitProcess)
             {
-                System.Windows.Forms.MessageBox.Show(
+                MessageBox.Show(
                     "Altium SchLib 转 KiCad 需要 64-bit .NET Framework WinForms。\r\n" +
                     "请启动同目录下的 AD2KiCadSchGUI-x64.exe；none 版不能直接运行。",
                     "Altium SchLib 转 KiCad",
-                    System.Windows.Forms.MessageBoxButtons.OK,
-                    System.Windows.Forms.MessageBoxIcon.Warning);
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Warning);
                 return;
             }
 

@@ -229,7 +229,7 @@ namespace KiCadLibraryImporter
     {
         public static string BackendPath { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Invoke-KiCadLibraryImport.ps1"); } }
         public static string EnginePath { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Import-KiCadLibraryAssets.ps1"); } }
-        public static string PowerShellPath { get { return KiCadTools.KiCadEnvironment.PowerShellPath; } }
+        public static string PowerShellPath { get { return KiCadEnvironment.PowerShellPath; } }
         public static string EnvironmentScriptPath { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "KiCadEnvironment.ps1"); } }
     }
 
@@ -325,7 +325,7 @@ namespace KiCadLibraryImporter
             // Characters that would break either use are refused.
             if (request.LibraryName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || request.LibraryName.IndexOf(':') >= 0 || request.LibraryName.IndexOf('"') >= 0) { throw new InvalidOperationException("目标库名称包含不能安全使用的字符。"); }
             // Stores the validated full path back into the request.
-            request.KiCadCliPath = KiCadTools.KiCadEnvironment.ValidateCliPath(request.KiCadCliPath);
+            request.KiCadCliPath = KiCadEnvironment.ValidateCliPath(request.KiCadCliPath);
             RequireFile(ImportPaths.PowerShellPath, "Windows PowerShell");
             RequireFile(ImportPaths.BackendPath, "程序后端");
             RequireFile(ImportPaths.EnginePath, "导入引擎");

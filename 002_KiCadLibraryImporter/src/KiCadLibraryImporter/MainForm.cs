@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -32,7 +34,7 @@ namespace KiCadLibraryImporter {
         private readonly ListView _assetsView;
         private readonly RichTextBox _logText;
         private readonly TabControl _tabs;
-        private readonly System.ComponentModel.BackgroundWorker _worker;
+        private readonly BackgroundWorker _worker;
 
         private bool _busy;
         private bool _updatingInputs;
@@ -162,7 +164,7 @@ namespace KiCadLibraryImporter {
             DragDrop += HandleDragDrop;
             FormClosing += HandleFormClosing;
 
-            _worker = new System.ComponentModel.BackgroundWorker {
+            _worker = new BackgroundWorker {
                 WorkerReportsProgress = true
             };
             _worker.DoWork += WorkerDoWork;
@@ -648,7 +650,7 @@ namespace KiCadLibraryImporter {
             _worker.RunWorkerAsync(new ImportJob { Request = request.Clone(), Mode = mode });
         }
 
-        private void WorkerDoWork(object sender, System.ComponentModel.DoWorkEventArgs eventArgs) {
+        private void WorkerDoWork(object sender, DoWorkEventArgs eventArgs) {
             ImportJob job = (ImportJob)eventArgs.Argument;
             // This lambda runs on the worker thread, so it only forwards to ReportProgress and
             // touches no controls. The percentage is always 0 and only UserState carries data.
@@ -657,7 +659,7 @@ namespace KiCadLibraryImporter {
         }
 
         private void WorkerProgressChanged(object sender,
-            System.ComponentModel.ProgressChangedEventArgs eventArgs) {
+            ProgressChangedEventArgs eventArgs) {
             // Only ImportProgress payloads are handled; anything else is ignored.
             var progress = eventArgs.UserState as ImportProgress;
             if (progress == null) return;
@@ -671,7 +673,7 @@ namespace KiCadLibraryImporter {
         }
 
         private void WorkerCompleted(object sender,
-            System.ComponentModel.RunWorkerCompletedEventArgs eventArgs) {
+            RunWorkerCompletedEventArgs eventArgs) {
             // SetBusy runs while the previous fingerprint is still set, so it may re-enable the
             // apply button. Every branch below must clear the fingerprint or set the button state
             // itself.
@@ -748,7 +750,7 @@ namespace KiCadLibraryImporter {
                     inspection.SourceSymbolLibrary);
                 // Matching ignores case, so "R_0603" in the source clashes with "r_0603" in the
                 // target.
-                var existing = new System.Collections.Generic.HashSet<string>(
+                var existing = new HashSet<string>(
                     inspection.ExistingFootprints, StringComparer.OrdinalIgnoreCase);
                 foreach (string footprint in inspection.Footprints) {
                     if (existing.Contains(footprint)) {
@@ -775,14 +777,14 @@ namespace KiCadLibraryImporter {
                 _assetsView.Items.Clear();
                 foreach (string symbol in result.Symbols)
                     AddAssetRow("符号", symbol, "新增", result.LibraryName + ".kicad_sym");
-                var reusedFootprints = new System.Collections.Generic.HashSet<string>(
+                var reusedFootprints = new HashSet<string>(
                     result.ReusedFootprints, StringComparer.OrdinalIgnoreCase);
                 foreach (string footprint in result.Footprints) {
                     bool reused = reusedFootprints.Contains(footprint);
                     AddAssetRow("封装", footprint, reused ? "复用" : "新增",
                         reused ? "目标文件保持不变" : string.Empty);
                 }
-                var reusedModels = new System.Collections.Generic.HashSet<string>(
+                var reusedModels = new HashSet<string>(
                     result.ReusedModels, StringComparer.OrdinalIgnoreCase);
                 foreach (string model in result.Models) {
                     bool reused = reusedModels.Contains(model);
