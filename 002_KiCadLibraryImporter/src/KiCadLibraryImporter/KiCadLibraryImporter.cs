@@ -278,7 +278,7 @@ namespace KiCadLibraryImporter
             string targetPretty = Path.Combine(projectRoot, request.LibraryName + ".pretty");
             if (!File.Exists(targetSymbol)) { throw new InvalidOperationException("目标符号库不存在。\r\n" + targetSymbol); }
             if (!Directory.Exists(targetPretty)) { throw new InvalidOperationException("目标封装库不存在。\r\n" + targetPretty); }
-            string[] sourceFootprints = Directory.GetFiles(footprints[0], "*.kicad_mod", SearchOption.TopDirectoryOnly).Select<string, string>(Path.GetFileNameWithoutExtension).OrderBy<string, string>((string value) => value, StringComparer.OrdinalIgnoreCase).ToArray();
+            string[] sourceFootprints = Directory.GetFiles(footprints[0], "*.kicad_mod", SearchOption.TopDirectoryOnly).Select(Path.GetFileNameWithoutExtension).OrderBy(value => value, StringComparer.OrdinalIgnoreCase).ToArray();
             if (sourceFootprints.Length == 0) { throw new InvalidOperationException("源 .pretty 中没有 .kicad_mod 封装。"); }
             string[] sourceModels = new string[0];
             if (models.Length == 1)
@@ -286,8 +286,8 @@ namespace KiCadLibraryImporter
                 // Only .step, .stp and .wrl files count as models, and other files are ignored.
                 // Names keep their extension, unlike footprint names.
                 sourceModels = Directory.GetFiles(models[0], "*", SearchOption.TopDirectoryOnly)
-                    .Where(delegate(string path) { string ext = Path.GetExtension(path); return string.Equals(ext, ".step", StringComparison.OrdinalIgnoreCase) || string.Equals(ext, ".stp", StringComparison.OrdinalIgnoreCase) || string.Equals(ext, ".wrl", StringComparison.OrdinalIgnoreCase); })
-                    .Select<string, string>(Path.GetFileName).OrderBy<string, string>(delegate(string value) { return value; }, StringComparer.OrdinalIgnoreCase).ToArray();
+                    .Where(path => { string ext = Path.GetExtension(path); return string.Equals(ext, ".step", StringComparison.OrdinalIgnoreCase) || string.Equals(ext, ".stp", StringComparison.OrdinalIgnoreCase) || string.Equals(ext, ".wrl", StringComparison.OrdinalIgnoreCase); })
+                    .Select(Path.GetFileName).OrderBy(value => value, StringComparer.OrdinalIgnoreCase).ToArray();
             }
             var existing = new List<string>();
             // Conflicts are found by file name alone. Footprint contents are never compared.
@@ -299,7 +299,7 @@ namespace KiCadLibraryImporter
             CheckLibraryTable(footprintTable, request.LibraryName, "封装库表", warnings);
             // Only lock files directly in the project folder are found. Finding one produces a
             // warning, not a refusal.
-            string[] locks = Directory.GetFiles(projectRoot, "*.lck", SearchOption.TopDirectoryOnly).OrderBy<string, string>(delegate(string value) { return value; }, StringComparer.OrdinalIgnoreCase).ToArray();
+            string[] locks = Directory.GetFiles(projectRoot, "*.lck", SearchOption.TopDirectoryOnly).OrderBy(value => value, StringComparer.OrdinalIgnoreCase).ToArray();
             if (locks.Length > 0) { warnings.Add("项目目录存在 KiCad 锁文件；请确认没有编辑器正在修改目标库。"); }
             // Same-name footprints only warn when reuse is enabled.
             if (existing.Count > 0 && request.ReuseExistingFootprints) { warnings.Add("同名封装将仅按名称复用；导入引擎不会比较封装内容。"); }
