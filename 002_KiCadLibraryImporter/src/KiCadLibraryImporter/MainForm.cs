@@ -680,14 +680,14 @@ namespace KiCadLibraryImporter {
             SetBusy(false);
             if (eventArgs.Error != null) {
                 ImportRunException failure = eventArgs.Error as ImportRunException;
-                BackendResult failedPackage = failure == null ? null : failure.Result;
+                BackendResult failedResult = failure == null ? null : failure.Result;
                 // Normalize is called before Applied and BackupDirectory are read.
-                if (failedPackage != null) failedPackage.Normalize();
+                if (failedResult != null) failedResult.Normalize();
                 // A failure whose result has Applied set is reported as written but failing the
                 // final check. The backup folder is then kept and offered even though the run
                 // failed.
-                bool alreadyApplied = failedPackage != null && failedPackage.Applied;
-                _backupDirectory = failedPackage == null ? string.Empty : failedPackage.BackupDirectory;
+                bool alreadyApplied = failedResult != null && failedResult.Applied;
+                _backupDirectory = failedResult == null ? string.Empty : failedResult.BackupDirectory;
                 // The backup button is enabled only if the folder exists on disk, not merely
                 // because a path was returned.
                 _openBackupButton.Enabled = Directory.Exists(_backupDirectory);

@@ -72,10 +72,10 @@ namespace KiCadTools
             {
                 if (File.Exists(settingsPath))
                 {
-                    environmentPath = Normalize(File.ReadAllText(settingsPath, new UTF8Encoding(false)));
+                    string savedPath = Normalize(File.ReadAllText(settingsPath, new UTF8Encoding(false)));
                     // A stale or invalid saved path is not an error. The search just falls through
                     // to PATH.
-                    if (IsValidCli(environmentPath)) { return Path.GetFullPath(environmentPath); }
+                    if (IsValidCli(savedPath)) { return Path.GetFullPath(savedPath); }
                 }
             }
             catch (IOException) { }
