@@ -794,7 +794,7 @@ namespace KiCadLibraryImporter {
                 foreach (string warning in result.Warnings)
                     AddAssetRow("警告", string.Empty, "注意", warning);
                 AddAssetRow("验证", _activeMode == ImportRunMode.Apply ? "最终目标库" : "候选库",
-                    _activeMode == ImportRunMode.Apply && result.FinalValidation ? "通过" : "通过",
+                    "通过",
                     result.StateVerified ? "文件状态已核对" : string.Empty);
             } finally { _assetsView.EndUpdate(); }
             string verb = _activeMode == ImportRunMode.Apply ? "已导入" : "计划导入";

@@ -19,8 +19,7 @@ namespace AD2KiCadPCBGUI
             }
             catch (Exception exc)
             {
-                string msg = exc.Message;
-                MessageBox.Show(msg, "AD2KiCadPCB", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show(exc.Message, "AD2KiCadPCB", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }          
         }
     }
